@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using Microsoft.Win32;
 
 namespace JalvoNia
 {
@@ -88,6 +89,10 @@ namespace JalvoNia
                 RecordStatisticsLibraryVersion();
                 RecordOsVersion();
                 RecordDisplaysCount();
+                if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                {
+                    SystemEvents.DisplaySettingsChanged += this.SystemEventsOnDisplaySettingsChanged;
+                }
             }
             catch(Exception e)
             {
@@ -95,9 +100,6 @@ namespace JalvoNia
             }
         }
 
-        /// <summary>
-        /// Nothing in this class subscribes this handler.
-        /// </summary>
         private void SystemEventsOnDisplaySettingsChanged(object sender, EventArgs eventArgs)
         {
             RecordDisplaysCount();
@@ -245,6 +247,11 @@ namespace JalvoNia
             // Dispose.
             if (!disposing)
                 return;
+
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                SystemEvents.DisplaySettingsChanged -= this.SystemEventsOnDisplaySettingsChanged;
+            }
 
             // The context goes before the api because the context was created from it. Calling
             // Dispose twice destroys the same handles twice.
