@@ -89,7 +89,7 @@ static void log_text(tstats_api_t *api, int level, const char *format, ...)
 static void make_parent_folders(const char *path)
 {
     char *folder = strdup(path);
-    for (char *slash = strchr(folder + 1, '/'); slash != NULL; slash = strchr(slash + 1, '/'))
+    for (char *slash = strchr(folder, '/'); slash != NULL; slash = strchr(slash + 1, '/'))
     {
         *slash = '\0';
         mkdir(folder, 0755);
