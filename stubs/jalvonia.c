@@ -186,15 +186,16 @@ int tstats_record_with_specified_time(tstats_context_t *context, int64_t unix_ti
     const char *arguments)
 {
     sqlite3_stmt *insert;
+    char *sql;
     int rc;
     if (context == NULL || key == NULL || key[0] == '\0')
     {
         return TSTATS_RESULT_INVALID_PARAMETER;
     }
-    rc = sqlite3_prepare_v2(context->api->db, context->allow_record
-            ? "INSERT INTO main.events (key, arguments, time, app_name, app_version, tracker_id) VALUES (?, ?, ?, ?, ?, ?)"
-            : "INSERT INTO temp.events (key, arguments, time, app_name, app_version, tracker_id) VALUES (?, ?, ?, ?, ?, ?)",
-        -1, &insert, NULL);
+    sql = sqlite3_mprintf("INSERT INTO %s.events (key, arguments, time, app_name, app_version, tracker_id)"
+        " VALUES (?, ?, ?, ?, ?, ?)", context->allow_record ? "main" : "temp");
+    rc = sqlite3_prepare_v2(context->api->db, sql, -1, &insert, NULL);
+    sqlite3_free(sql);
     if (rc == SQLITE_OK)
     {
         sqlite3_bind_text(insert, 1, key, -1, SQLITE_TRANSIENT);
@@ -244,15 +245,14 @@ int tstats_upload(tstats_context_t *context)
         log_text(context->api, TSTATS_LOG_WARN, "Nothing uploaded: %s", refusal);
         return TSTATS_RESULT_OPERATION_FAILED;
     }
-    if (sqlite3_exec(context->api->db, "UPDATE main.events SET uploaded = 1 WHERE uploaded = 0", NULL, NULL, NULL)
-        != SQLITE_OK)
+    count = sqlite3_total_changes(context->api->db);
+    if (sqlite3_exec(context->api->db, "UPDATE main.events SET uploaded = 1 WHERE uploaded = 0;"
+            "UPDATE temp.events SET uploaded = 1 WHERE uploaded = 0;", NULL, NULL, NULL) != SQLITE_OK)
     {
         log_text(context->api, TSTATS_LOG_ERROR, "Can't upload: %s", sqlite3_errmsg(context->api->db));
         return TSTATS_RESULT_OPERATION_FAILED;
     }
-    count = sqlite3_changes(context->api->db);
-    sqlite3_exec(context->api->db, "UPDATE temp.events SET uploaded = 1 WHERE uploaded = 0", NULL, NULL, NULL);
-    count += sqlite3_changes(context->api->db);
+    count = sqlite3_total_changes(context->api->db) - count;
     log_text(context->api, TSTATS_LOG_INFO, "Uploaded %d events to %s", count,
         context->api->config.server_url[0] != '\0' ? context->api->config.server_url : "default");
     return TSTATS_RESULT_OK;
