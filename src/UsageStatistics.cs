@@ -27,6 +27,7 @@ namespace JalvoNia
         private int _lastDisplaysCount;
         private readonly string _fullDbPath;
         private readonly ILogger _logger;
+        private bool _disposed;
 
         public UsageStatistics(string appName, string appVersion, bool encrypted = true, string databasePath = "")
                 : this (appName, appVersion, new BasicLogger(), encrypted, databasePath)
@@ -35,8 +36,8 @@ namespace JalvoNia
         }
 
         /// <summary>
-        /// Any exception here is only logged and never rethrown. The object can then be left with
-        /// zero handles, and later calls still pass those handles to native code.
+        /// Any exception here is logged and rethrown, so construction fails instead of leaving an
+        /// object whose later calls pass zero handles to native code.
         /// </summary>
         public UsageStatistics(string appName, string appVersion, ILogger logger, bool encrypted = true, string databasePath = "")
         {
@@ -64,9 +65,9 @@ namespace JalvoNia
                 }
 
 
-                // "My App" becomes "my_app.sqlite.db". ChangeExtension would replace any text
-                // after a dot already in the app name.
-                var dbName = Path.ChangeExtension(appName.ToLowerInvariant().Replace(' ', '_'), "sqlite.db");
+                // "My App" becomes "my_app.sqlite.db". A dot in the app name stays, so "My.App"
+                // becomes "my.app.sqlite.db".
+                var dbName = appName.ToLowerInvariant().Replace(' ', '_') + ".sqlite.db";
                 _fullDbPath = Path.Combine(databasePath, dbName);
                 this._logger.LogDebug("Statistics db path:" + _fullDbPath);
 
@@ -97,6 +98,7 @@ namespace JalvoNia
             catch(Exception e)
             {
                 this._logger.LogError("Error:" + e.Message);
+                throw;
             }
         }
 
@@ -244,17 +246,17 @@ namespace JalvoNia
         protected virtual void Dispose(bool disposing)
         {
             // The finalizer path never frees the handles, so they are released only through
-            // Dispose.
-            if (!disposing)
+            // Dispose, and only the first time.
+            if (!disposing || this._disposed)
                 return;
+            this._disposed = true;
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 SystemEvents.DisplaySettingsChanged -= this.SystemEventsOnDisplaySettingsChanged;
             }
 
-            // The context goes before the api because the context was created from it. Calling
-            // Dispose twice destroys the same handles twice.
+            // The context goes before the api because the context was created from it.
             Interop.tstats_context_destroy(this._context);
             Interop.tstats_api_destroy(this._api);
         }

@@ -33,7 +33,10 @@ namespace JalvoNia.Tests
                 Assert.Equal(Path.Combine(this._folder, "my_app.sqlite.db"), statistics.GetFullDbPath);
                 Assert.Contains(("INFO", $"Database opened: {statistics.GetFullDbPath} (not encrypted)"), this._logger.Lines);
                 Assert.Equal("common.machine.osversion\nstatistics.version", Query(statistics, "SELECT key FROM events ORDER BY key"));
+                // The using block disposes it once more.
+                statistics.Dispose();
             }
+            Assert.Throws<NullReferenceException>(() => new UsageStatistics(null, "1.2.3", this._logger, false, this._folder));
         }
 
         [Fact]
