@@ -167,9 +167,9 @@ namespace JalvoNia
         /// <returns>Returns <see cref="tstats_result_t.OK">tstats_result_t.OK</see> if the operation succeeded.</returns>
         public tstats_result_t Upload()
         {
-            var stats = Interop.tstats_upload(this._context);
-            this._logger.LogDebug($"upload result:{stats}");
-            return stats;
+            var result = Interop.tstats_upload(this._context);
+            this._logger.LogDebug($"upload result:{result}");
+            return result;
         }
 
         /// <summary>
