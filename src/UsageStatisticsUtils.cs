@@ -75,6 +75,6 @@ public class UsageStatisticsUtils
     {
         // On windows - "C:/Users/Active User/.tobii"
         // On mac - "/Users/Active User/.tobii"
-        return $@"{Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".tobii").ToString()}";
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".tobii");
     }
 }
